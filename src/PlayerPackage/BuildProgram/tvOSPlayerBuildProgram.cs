@@ -1,0 +1,17 @@
+using Bee.NativeProgramSupport.Building;
+using NiceIO;
+using PlayerBuildProgramLibrary;
+using PlayerBuildProgramLibrary.Data;
+using iOSPlayerBuildProgram.Data;
+using Bee.Core;
+
+public static class PlayerBuildProgramTypeWrapper
+{
+    public static void Run(string[] args)
+    {
+        using (var buildProgram = new iOSPlayerBuildProgram(args))
+        {
+            buildProgram.RunBuildProgram();
+        }
+    }
+}
