@@ -1,8 +1,6 @@
-using Bee.NativeProgramSupport.Building;
 using NiceIO;
 using PlayerBuildProgramLibrary;
 using PlayerBuildProgramLibrary.Data;
-using iOSPlayerBuildProgram.Data;
 using Bee.Core;
 
 public static class PlayerBuildProgramTypeWrapper

@@ -89,7 +89,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
         {
             if (m_XcodeProject?.DidWriteProject ?? false)
                 throw new InvalidOperationException("Trying to access xcode project after setting up writing of the project");
-            return m_XcodeProject ?? (m_XcodeProject = !m_iOSConfig.AppendMode || !DstProject.Exists() ? new iOSXcodeProject(SrcProject) : new iOSXcodeProject(DstProject, true));
+            return m_XcodeProject ?? (m_XcodeProject = !m_iOSConfig.AppendMode || !DstProject.Exists() ? new iOSXcodeProject(SrcProject, false) : new iOSXcodeProject(DstProject, true));
         }
     }
 
@@ -787,7 +787,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                 // search preferred folder first, also list all folders so we can give fallbacks
                 var splashSrcPath = PickFirstExisting(
                         PlayerBuildConfig.StagingArea + "/" + splash.xcodeFile,
-                        PlayerBuildConfig.PlayerPackage + "/SpashScreens/" + splash.defaultSource
+                        PlayerBuildConfig.PlayerPackage + "/SplashScreens/" + splash.defaultSource
                     );
 
                 if (splashSrcPath != null)

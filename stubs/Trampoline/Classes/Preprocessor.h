@@ -1,0 +1,14 @@
+// Stand-in for the editor's Xcode project template (Trampoline)
+#pragma once
+#define PLATFORM_TVOS 0
+#define PLATFORM_IOS 0
+#define UNITY_USES_REMOTE_NOTIFICATIONS 0
+#define UNITY_USES_WEBCAM 0
+#define UNITY_USES_MICROPHONE 0
+#define UNITY_USES_REPLAY_KIT 0
+#define UNITY_USES_DYNAMIC_PLAYER_LIB 0
+#define UNITY_USES_LOCATION 0
+#define UNITY_USES_IAD 0
+#define UNITY_USES_GLES 0
+#define UNITY_SNAPSHOT_VIEW_ON_APPLICATION_PAUSE 0
+#define UNITY_DEVELOPER_BUILD 0

@@ -1,0 +1,3 @@
+// Stand-in for the editor's Xcode project template (Trampoline)
+#pragma once
+void RegisterFeatures();

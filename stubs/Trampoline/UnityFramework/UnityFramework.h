@@ -1,0 +1,1 @@
+// Stand-in for the editor's Xcode project template (Trampoline)
