@@ -10,12 +10,12 @@ using Xunit;
 
 class BuildRun
 {
-    public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(SourceFile(), "../.."));
     public readonly string Project = Directory.CreateTempSubdirectory("unityproject").FullName;
     public readonly JObject iOS, Player, Il2Cpp, Editor;
     public string Output = "";
 
-    static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "iOSPlayerBuildProgram.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir));
+    static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = "") => path;
 
     static JObject Load(string name) => JObject.Parse(File.ReadAllText($"{Repo}/examples/BuildProgramData/{name}.json"));
 
@@ -40,6 +40,13 @@ class BuildRun
     {
         Directory.CreateDirectory(Path.GetDirectoryName(In(relative)));
         File.WriteAllText(In(relative), text);
+    }
+
+    public string CopyTrampoline(string relative)
+    {
+        foreach (var f in Directory.GetFiles($"{Repo}/stubs/Trampoline", "*", SearchOption.AllDirectories))
+            Write($"{relative}/{Path.GetRelativePath($"{Repo}/stubs/Trampoline", f)}", File.ReadAllText(f));
+        return In(relative);
     }
 
     public void GameAssembly(params string[] typesAndMembers)

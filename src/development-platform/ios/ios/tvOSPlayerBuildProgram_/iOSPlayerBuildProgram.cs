@@ -113,7 +113,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                 return CopyTool.Instance().Setup($"{DestinationPath}/{file.destinationPath}", file.sourcePath);
         }
 
-        if (file.symlinkType == SymlinkType.Symlink)
+        if (file.symlinkType == SymlinkType.Symlink || file.symlinkType == SymlinkType.SymlinkResolvingNonSymlinkParents)
         {
             var target = new NPath($"{DestinationPath}/{file.destinationPath}");
             if (iOSXcodeProject.ShouldUseRelativeSymlinkForFile(file.sourcePath, target))
@@ -207,9 +207,9 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
             .Concat(SetupIcons())
             .Concat(SetupPluginPNGFiles())
             .Concat(SetupOnDemandResources())
+            .Concat(SetupEntitlementsFile())
             .ToArray()
             .Concat(SetupXCodeProject())
-            .Concat(SetupEntitlementsFile())
             .Concat(SetupXCodeScheme())
             .Concat(SetupEditorBuildOutput())
             .Where(p => p != null);
@@ -605,7 +605,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
 
             if (FeatureValidator.RemoteNotifications || FeatureValidator.GameCenter)
             {
-                var capManager = new ProjectCapabilityManager(XcodeProject, $"{DestinationPath}/entitlementsFile.ToString()", targetGuid: XcodeProject.MainTarget);
+                var capManager = new ProjectCapabilityManager(XcodeProject, entitlementsFile.ToString(), targetGuid: XcodeProject.MainTarget);
                 if (FeatureValidator.RemoteNotifications)
                     capManager.AddPushNotifications(true);
                 if (FeatureValidator.GameCenter)
@@ -921,7 +921,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                 var itemName = image.Attribute("name").Value;
                 var resourcePath = (NPath)$"{sbPath.Parent}/{itemName}";
                 if (resourcePath.FileExists())
-                    splashScreenFiles[(NPath)$"{DestinationPath}/{itemName}"] = resourcePath;
+                    splashScreenFiles[(NPath)itemName] = resourcePath;
                 else
                     PlayerBuildProgramBase.EmitWarning($"Could not find '{itemName}' referenced in '{sbPath}', is it in the same directory?");
             }
