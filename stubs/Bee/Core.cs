@@ -9,7 +9,6 @@ namespace Bee.Core
 {
     public enum DependencyKind
     {
-        Default,
         Lenient
     }
 
