@@ -372,8 +372,6 @@ namespace UnityEditor.iOS.Xcode
             return BuildFilesGet(guid);
         }
 
-        public void AddFileToBuild(string targetGuid, string fileGuid) => AddFileToBuildWithFlags(targetGuid, fileGuid, null);
-
         public void AddFileToBuildWithFlags(string targetGuid, string fileGuid, string compileFlags)
         {
             s_FileTypes.TryGetValue(Path.GetExtension(DisplayName(fileGuid)).ToLowerInvariant(), out var type);
