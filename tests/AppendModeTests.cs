@@ -30,5 +30,8 @@ public class AppendModeTests
         Assert.Equal("2.0", BuildRun.Str(build.InfoPlist()["CFBundleShortVersionString"]));
         Assert.Equal("14.0", build.Setting("Unity-iPhone", "IPHONEOS_DEPLOYMENT_TARGET"));
         Assert.Equal("TEAM1", build.Setting("Unity-iPhone", "DEVELOPMENT_TEAM"));
+        var xcode = build.Xcode();
+        foreach (var (target, file) in new[] { (xcode.GetUnityMainTargetGuid(), "Data"), (xcode.GetUnityMainTargetGuid(), "Unity-iPhone/Images.xcassets"), (xcode.GetUnityFrameworkTargetGuid(), "Libraries/RegisterFeatures.cpp"), (xcode.GetUnityFrameworkTargetGuid(), "Libraries/Il2CppOptions.cpp") })
+            Assert.NotNull(xcode.BuildFilesGetForSourceFile(target, xcode.FindFileGuidByProjectPath(file)));
     }
 }

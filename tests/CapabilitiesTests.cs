@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEditor.iOS.Xcode;
 using Xunit;
 
@@ -16,6 +17,9 @@ public class CapabilitiesTests
             doc.ReadFromFile(build.Dst("Example.entitlements"));
             Assert.Equal("development", BuildRun.Str(doc.root["aps-environment"]));
             Assert.True(((PlistElementBoolean)doc.root["com.apple.developer.game-center"]).value);
+            Assert.Equal(i == 1, doc.root["keychain-access-groups"] != null);
+            doc.root.CreateArray("keychain-access-groups").AddString("$(AppIdentifierPrefix)com.example.shared");
+            File.WriteAllText(build.Dst("Example.entitlements"), doc.WriteToString());
             Assert.Equal("Example.entitlements", build.Setting("Unity-iPhone", "CODE_SIGN_ENTITLEMENTS"));
             var x = build.Xcode();
             Assert.NotNull(x.BuildFilesGetForSourceFile(x.GetUnityFrameworkTargetGuid(), x.FindFileGuidByProjectPath("Frameworks/GameKit.framework")));

@@ -48,7 +48,7 @@ namespace Unity.IL2CPP
             foreach (var assemblyPath in assemblies)
             {
                 using var assembly = AssemblyDefinition.ReadAssembly(assemblyPath.ToString());
-                var types = assembly.MainModule.Types.Where(t => t.Name != "<Module>").ToArray();
+                var types = assembly.MainModule.GetTypes().Where(t => t.Name != "<Module>").ToArray();
                 var cpp = generatedCppDir.Combine($"{assembly.Name.Name}.cpp");
                 File.WriteAllLines(cpp.ToString(), new[] { "#include \"il2cpp-config.h\"", "" }.Concat(types.Select(t => $"struct {t.FullName.Replace('.', '_').Replace('/', '_')};")));
                 sources.Add(cpp);

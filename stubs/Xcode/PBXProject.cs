@@ -52,10 +52,15 @@ namespace UnityEditor.iOS.Xcode
 
         NSDictionary m_Root, m_Objects;
         int m_Count;
+        internal string m_ProjectFolder;
 
         public static string GetUnityTestTargetName() => "Unity-iPhone Tests";
 
-        public void ReadFromFile(string path) => ReadFromString(File.ReadAllText(path));
+        public void ReadFromFile(string path)
+        {
+            m_ProjectFolder = Path.GetDirectoryName(Path.GetDirectoryName(Path.GetFullPath(path)));
+            ReadFromString(File.ReadAllText(path));
+        }
 
         public void ReadFromString(string text)
         {

@@ -219,6 +219,9 @@ namespace UnityEditor.iOS.Xcode
             if (Entitlements == null)
             {
                 Entitlements = new PlistDocument();
+                var existing = m_Project.m_ProjectFolder == null ? null : Path.Combine(m_Project.m_ProjectFolder, m_EntitlementFilePath);
+                if (File.Exists(existing))
+                    Entitlements.ReadFromFile(existing);
                 m_Project.SetBuildProperty(m_TargetGuid, "CODE_SIGN_ENTITLEMENTS", m_EntitlementFilePath);
             }
             return Entitlements.root;
