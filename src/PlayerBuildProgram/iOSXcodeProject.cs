@@ -57,7 +57,7 @@ public class iOSXcodeProject : PBXProject
 
     static PBXSourceTree GetSourceTreeForPath(NPath path)
     {
-        return path.IsRoot ? PBXSourceTree.Absolute : PBXSourceTree.Source;
+        return path.IsRelative ? PBXSourceTree.Source : PBXSourceTree.Absolute;
     }
 
     void Sort()
