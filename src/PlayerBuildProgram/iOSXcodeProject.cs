@@ -184,12 +184,12 @@ public class iOSXcodeProject : PBXProject
         return $"iPhone {role}";
     }
 
-    string GetTargetDeviceFamily(iOSPlayerBuildConfig m_iOSConfig)
+    string GetTargetDeviceFamily(iOSPlayerBuildConfig iOSConfig)
     {
-        if (m_iOSConfig.IPadEnabled && m_iOSConfig.IPhoneEnabled) return "1,2";
-        if (m_iOSConfig.IPhoneEnabled) return "1";
-        if (m_iOSConfig.IPadEnabled) return "2";
-        if (m_iOSConfig.TvOSEnabled) return "3";
+        if (iOSConfig.IPadEnabled && iOSConfig.IPhoneEnabled) return "1,2";
+        if (iOSConfig.IPhoneEnabled) return "1";
+        if (iOSConfig.IPadEnabled) return "2";
+        if (iOSConfig.TvOSEnabled) return "3";
         throw new Exception("Wrong target device family");
     }
 
@@ -220,12 +220,12 @@ public class iOSXcodeProject : PBXProject
         // xcode does not return .h files on ReadProject, so we list all files in the directory and add them
         // to search path and both known files and files ref lists
 
-        string trampolineHeaderPath = GetUnityFrameworkTargetGuid();
+        string frameworkTargetGuid = GetUnityFrameworkTargetGuid();
 
         SetBuildProperty(
-            trampolineHeaderPath,
+            frameworkTargetGuid,
             "HEADER_SEARCH_PATHS",
-            $"{GetBuildPropertyForAnyConfig(trampolineHeaderPath, "HEADER_SEARCH_PATHS")} {source} {$"{source}/Classes"}");
+            $"{GetBuildPropertyForAnyConfig(frameworkTargetGuid, "HEADER_SEARCH_PATHS")} {source} {source}/Classes");
 
         var headersPath = $"{source}/Classes".ToNPath();
 
@@ -567,11 +567,11 @@ public class iOSXcodeProject : PBXProject
         // in practice this is never the case.
         if (m_MainTarget == null || m_TestTarget == null || m_FrameworkTarget == null || m_GameAssemblyTarget == null)
         {
-            string targetProps = $"Deletion any of the Unity Targets is not supported: " +
+            throw new Exception("Deletion any of the Unity Targets is not supported: " +
                 $"Main Target:\"{m_MainTarget}\" " +
                 $"Unity Test Target: \"{m_TestTarget}\" " +
                 $"Unity Framework Target:\"{m_FrameworkTarget}\" " +
-                $"Unity GameAssembly Target:\"{m_GameAssemblyTarget}\""; throw new Exception(targetProps);
+                $"Unity GameAssembly Target:\"{m_GameAssemblyTarget}\"");
         }
 
         m_BuildTargets = new[] { m_FrameworkTarget, m_MainTarget, m_TestTarget };
