@@ -196,7 +196,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
 
     public override IEnumerable<NPath> SetupPlayerBuild()
     {
-        var allTargets = base.SetupPlayerBuild()
+        return base.SetupPlayerBuild()
             .Concat(SetupTrampoline())
             .Concat(SetupIl2CppSources())
             .Concat(SetupFeatureRegistration())
@@ -213,8 +213,6 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
             .Concat(SetupXCodeScheme())
             .Concat(SetupEditorBuildOutput())
             .Where(p => p != null);
-
-        return allTargets;
     }
 
     string PlayerLibExtension => m_iOSConfig.Simulator ? "dylib" : "a";
@@ -341,18 +339,18 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
     {
         NPath[] blacklist =
         {
-            (NPath)".DS_Store",
-            (NPath)"Classes/CrashReporter.h",
-            (NPath)"Classes/DynamicLibEngineAPI-functions.h",
-            (NPath)"Classes/DynamicLibEngineAPI.mm",
-            (NPath)"Classes/Preprocessor.h",
-            (NPath)"Classes/Unity/InternalProfiler.h",
-            (NPath)"Info.plist",
-            (NPath)"Libraries/*",
-            (NPath)"Unity-iPhone.xcodeproj/project.pbxproj",
-            (NPath)"Unity-iPhone.xcodeproj/xcshareddata/xcschemes/Unity-iPhone.xcscheme",
-            (NPath)"Unity-iPhone/Images.xcassets/AppIcon.appiconset/*",
-            (NPath)"Unity-iPhone/Images.xcassets/LaunchImage.launchimage/Contents.json"
+            ".DS_Store",
+            "Classes/CrashReporter.h",
+            "Classes/DynamicLibEngineAPI-functions.h",
+            "Classes/DynamicLibEngineAPI.mm",
+            "Classes/Preprocessor.h",
+            "Classes/Unity/InternalProfiler.h",
+            "Info.plist",
+            "Libraries/*",
+            "Unity-iPhone.xcodeproj/project.pbxproj",
+            "Unity-iPhone.xcodeproj/xcshareddata/xcschemes/Unity-iPhone.xcscheme",
+            "Unity-iPhone/Images.xcassets/AppIcon.appiconset/*",
+            "Unity-iPhone/Images.xcassets/LaunchImage.launchimage/Contents.json"
         };
 
         var projectRelativeFile = file.RelativeTo(m_iOSConfig.EditorTrampoline);
@@ -384,10 +382,10 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
 
         string[] simulatorSources = {"Classes/DynamicLibEngineAPI.mm", "Classes/DynamicLibEngineAPI-functions.h"};
         if (m_iOSConfig.Simulator)
-            copyTargets.AddRange(simulatorSources.Select(f => AddProjectFile(m_iOSConfig.EditorTrampoline + $"/{f}", (NPath)f)));
+            copyTargets.AddRange(simulatorSources.Select(f => AddProjectFile(m_iOSConfig.EditorTrampoline + $"/{f}", f)));
 
         string[] graphicsSources = {"Classes/Unity/IUnityInterface.h", "Classes/Unity/IUnityGraphics.h", "Classes/Unity/IUnityGraphicsMetal.h"};
-        copyTargets.AddRange(graphicsSources.Select(f => AddProjectFile(null, (NPath)f)));
+        copyTargets.AddRange(graphicsSources.Select(f => AddProjectFile(null, f)));
 
         if (PlayerBuildConfig.Services.EnableCrashReporting)
         {
@@ -921,7 +919,7 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                 var itemName = image.Attribute("name").Value;
                 var resourcePath = (NPath)$"{sbPath.Parent}/{itemName}";
                 if (resourcePath.FileExists())
-                    splashScreenFiles[(NPath)itemName] = resourcePath;
+                    splashScreenFiles[itemName] = resourcePath;
                 else
                     PlayerBuildProgramBase.EmitWarning($"Could not find '{itemName}' referenced in '{sbPath}', is it in the same directory?");
             }
@@ -961,8 +959,8 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                         splashScreenFiles["LaunchScreen-iPhone.xib"] = xibPath;
                     break;
                 case iOSLaunchScreenType.CustomStoryboard:
-                    splashScreenFiles["LaunchScreen-iPhone.storyboard"] = (NPath)m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath;
-                    AddLaunchScreenFilesCustomStoryboardImpl((NPath)m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath, splashScreenFiles);
+                    splashScreenFiles["LaunchScreen-iPhone.storyboard"] = m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath;
+                    AddLaunchScreenFilesCustomStoryboardImpl(m_iOSConfig.IPhoneLaunchScreenCustomStoryboardPath, splashScreenFiles);
                     break;
             }
         }
@@ -988,8 +986,8 @@ public class iOSPlayerBuildProgram : PlayerBuildProgramBase
                         splashScreenFiles["LaunchScreen-iPad.xib"] = xibPath;
                     break;
                 case iOSLaunchScreenType.CustomStoryboard:
-                    splashScreenFiles["LaunchScreen-iPad.storyboard"] = (NPath)m_iOSConfig.IPadLaunchScreenCustomStoryboardPath;
-                    AddLaunchScreenFilesCustomStoryboardImpl((NPath)m_iOSConfig.IPadLaunchScreenCustomStoryboardPath, splashScreenFiles);
+                    splashScreenFiles["LaunchScreen-iPad.storyboard"] = m_iOSConfig.IPadLaunchScreenCustomStoryboardPath;
+                    AddLaunchScreenFilesCustomStoryboardImpl(m_iOSConfig.IPadLaunchScreenCustomStoryboardPath, splashScreenFiles);
                     break;
             }
         }
